@@ -84,8 +84,6 @@ namespace ZENLELIO.MTB.MicControl
             setting.OnOff = GetOnOff();
             if (HasShutter && setting.HasShutter)
                 m_Shutter.ResyncSetting(setting.Shutter, forceRead);
-            else if (HasShutter)
-                setting.Shutter = m_Shutter.CreateCurrentSetting(forceRead);
         }
 
         public void OnStatusSettled()

@@ -41,14 +41,16 @@ namespace ZENLELIO.MTB.MicControl
             ID = id;
             HasOnOff = hasOnOff;
             OnOff = onOff;
-            Shutter = shutter;
+            HasShutter = shutter != null;
+            Shutter = shutter ?? new MTBRTLaserShutterSetting(null);
         }
 
         public string ID { get; private set; }
         public bool HasOnOff { get; private set; }
         public MTBOnOff OnOff { get; set; }
-        public MTBRTLaserShutterSetting Shutter { get; set; }
-        public bool HasShutter { get { return Shutter != null; } }
+        /// <summary>Always present; HasShutter tells whether the laser has a shutter.</summary>
+        public MTBRTLaserShutterSetting Shutter { get; private set; }
+        public bool HasShutter { get; private set; }
         public bool ShutterIsOpen { get { return HasShutter && Shutter.IsOpen; } }
 
         public MTBRTLaserSetting Copy()

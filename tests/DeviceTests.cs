@@ -33,7 +33,7 @@ namespace ZENLELIO.MTB.Tests
         }
 
         /// <summary>A node holding 488, 561 and 445 (sharing 488's curve), a bad switch bit and an empty name.</summary>
-        private static Can29Node FillNode(MTBCtrlRoot root)
+        internal static Can29Node FillNode(MTBCtrlRoot root)
         {
             Can29Node node = root.CanPort.AddNode(40);
             Laser(node, 17, "488 Obis", 488, 30, 5, "Cal488.cal");

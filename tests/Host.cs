@@ -68,3 +68,24 @@ namespace ZENLELIO.MTB.Tests
         }
     }
 }
+
+namespace ZENLELIO.MTB.Tests
+{
+    using ZENLELIO.MTB.Api;
+
+    public static class Requests
+    {
+        /// <summary>A client's line request; an intensity of NaN leaves the intensity out.</summary>
+        public static MTBRTLaserModuleSetting Lines(params (string line, MTBOnOff onOff, double intensity)[] lines)
+        {
+            MTBRTLaserModuleSetting request = new MTBRTLaserModuleSetting();
+            foreach (var line in lines)
+            {
+                request.SetLineOnOff(line.line, line.onOff);
+                if (!double.IsNaN(line.intensity))
+                    request.SetLineIntensity(line.line, line.intensity);
+            }
+            return request;
+        }
+    }
+}
