@@ -166,7 +166,8 @@ namespace ZENLELIO.MTB.MicControl
                 WaitSettingSettled(mergedSetting);
                 OnStatusSettled();
                 m_CurrentSetting = mergedSetting;
-                TraceSetting(m_CurrentSetting);
+                if (log4net.LogManager.GetLogger(GetType()).IsDebugEnabled)
+                    TraceSetting(m_CurrentSetting);
                 return executed;
             }
         }
