@@ -53,7 +53,6 @@ namespace ZENLELIO.MTB.Api
 
     public interface IMTBDevice
     {
-        string UniqueName { get; }
     }
 
     public interface IMTBSimDevice

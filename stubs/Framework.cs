@@ -208,11 +208,6 @@ namespace ZENLELIO.MTB.MicControl
             m_LockClientID = clientID;
         }
 
-        public void Unlock()
-        {
-            m_LockClientID = null;
-        }
-
         public virtual int ReadPosition()
         {
             return m_Position;
