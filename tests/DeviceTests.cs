@@ -16,7 +16,7 @@ namespace ZENLELIO.MTB.Tests
 {
     public class DeviceTests
     {
-        private static XmlDocument NotSimulatedCan29()
+        internal static XmlDocument NotSimulatedCan29()
         {
             XmlDocument configuration = Host.Configuration();
             configuration.Node("//Device[@UniqueName='DiracCan29']").SetAttribute("Simulated", "false");

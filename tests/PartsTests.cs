@@ -255,10 +255,7 @@ namespace ZENLELIO.MTB.Tests
         [Fact]
         public void AFailedShutterCommandForcesTheSettledState()
         {
-            XmlDocument configuration = Host.Configuration();
-            configuration.Node("//Device[@UniqueName='DiracCan29']").SetAttribute("Simulated", "false");
-
-            using (MTBCtrlRoot root = Host.Start(configuration))
+            using (MTBCtrlRoot root = Host.Start(DeviceTests.NotSimulatedCan29()))
             {
                 MTBRTCtrlLaserShutterDirac shutter = root.Can29().Get<MTBRTCtrlLaserShutterDirac>("MTBLaserShutter1");
 
