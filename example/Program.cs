@@ -1,5 +1,6 @@
-// The start: does the host's part and no more. Loads the shipped configuration (or the path given),
-// runs the host's init sequence through the stand-in root, prints the tree and disposes it.
+// The start: does the host's part and no more. Loads the shipped configuration (or the path given;
+// a second path is the previous configuration it is compared with), runs the host's init sequence
+// through the stand-in root, prints the tree and disposes it.
 using System;
 using System.IO;
 using System.Linq;
@@ -14,12 +15,9 @@ namespace ZENLELIO.MTB.Example
         public static int Main(string[] args)
         {
             string path = args.Length > 0 ? args[0] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DiracConfiguration.xml");
-            XmlDocument configuration = new XmlDocument();
-            configuration.Load(path);
-            using (MTBCtrlRoot root = new MTBCtrlRoot())
+            MTBCtrlRoot previous = args.Length > 1 ? Start(args[1], null) : null;
+            using (MTBCtrlRoot root = Start(path, previous))
             {
-                root.LoadConfiguration(configuration, null);
-                root.Startup();
                 foreach (MTBCtrlDevice device in root.Devices)
                 {
                     PrintDevice(device, "");
@@ -31,7 +29,20 @@ namespace ZENLELIO.MTB.Example
                     PrintLasers((MTBRTCtrlLaserModuleDirac)dirac.LaserModule);
                 }
             }
+            if (previous != null)
+                previous.Dispose();
             return 0;
+        }
+
+        /// <summary>Loads a configuration, compared with the previous one if there is one, and runs the init sequence.</summary>
+        private static MTBCtrlRoot Start(string path, MTBCtrlRoot previous)
+        {
+            XmlDocument configuration = new XmlDocument();
+            configuration.Load(path);
+            MTBCtrlRoot root = new MTBCtrlRoot();
+            root.LoadConfiguration(configuration, previous);
+            root.Startup();
+            return root;
         }
 
         private static void PrintDevice(MTBCtrlDevice device, string indent)

@@ -213,9 +213,7 @@ namespace ZENLELIO.MTB.MicControl
             {
                     return false;
             }
-            // With 3 to 6 columns, channel, line and driver keep their previous values. Column 6
-            // onwards is never read.
-            if (elements.Length < 7) // without the full column set the channel, line and driver are not read
+            if (elements.Length < 6) // without the full column set the channel, line and driver are not read
             {
                 return true;
             }

@@ -1894,7 +1894,7 @@ namespace ZENLELIO.MTB.MicControl {
 
         protected override bool ExecuteSetting(MTBRTLaserModuleSetting targetSetting)
         {
-            bool result = false;
+            bool result = true;
             try
             {
                 // The order is deliberate: close the main shutter and laser shutters first, then
@@ -1946,8 +1946,7 @@ namespace ZENLELIO.MTB.MicControl {
                     }
                     m_LaserMirror.SetMirrorPosition((short)((MTBRTLaserModuleDiracSetting)targetSetting).LaserMirror.Position, MTBCmdSetModes.MTBCmdSetNoWait, -1);
                 }
-                // A failed AOTF execution leaves result false, but the method still sets result to
-                // true at the end unless an exception occurs.
+                // A failed AOTF execution makes the result false; the remaining steps still run.
                 if (!m_CtrlAOTFs[0].Execute(targetSetting.AOTFSettings[0]))
                 {
                     result = false;
@@ -1979,7 +1978,6 @@ namespace ZENLELIO.MTB.MicControl {
                     m_CurrentSetting.LineSettings[pair.Key].OnOff = targetSetting.LineSettings[pair.Key].OnOff;
                     m_CurrentSetting.LineSettings[pair.Key].Intensity = targetSetting.LineSettings[pair.Key].Intensity;
                 }
-                result = true;
             }
             catch(Exception ex)
             {
@@ -2207,9 +2205,8 @@ namespace ZENLELIO.MTB.MicControl {
             int actValue = ((MTBCtrlContinual)monitorDiode).ReadPosition();
             log.Debug("WaitWithMonitorDiode: Value of MonitorDiode = " + actValue.ToString() + " Transimpedanz = " + transImpedanz.ToString());
             // A reading of 0 lowers the transimpedance one step at a time, down to 1, and reads
-            // again. The loop repeats until a nonzero value arrives and has no time bound of its
-            // own.
-            while(actValue == 0)
+            // again, until a nonzero value arrives or TOut has passed.
+            while(actValue == 0 && timer.Elapsed.CompareTo(TOut) < 0)
             {
                 if(transImpedanz > 1)
                 {
@@ -2255,7 +2252,7 @@ namespace ZENLELIO.MTB.MicControl {
             {
                 actValue = ((MTBCtrlContinual)monitorDiode).ReadPosition();
                 log.Debug("WaitWithMonitorDiode: Value of MonitorDiode = " + actValue.ToString());
-                while(actValue == 0)
+                while(actValue == 0 && timer.Elapsed.CompareTo(TOut) < 0)
                 {
                     if(transImpedanz > 1)
                     {

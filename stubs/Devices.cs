@@ -247,6 +247,7 @@ namespace ZENLELIO.MTB.MicControl
                 if (slave is MTBRTCtrlLVDSDevice)
                     ((MTBRTCtrlLVDSDevice)slave).ContainerDevice = this;
                 slave.InitFromXML(slaveNode, previous == null ? null : previous.m_SlaveDevices.FirstOrDefault(d => d.UniqueName == Attr(slaveNode, "UniqueName")));
+                ConfigurationHasChanged |= slave.ConfigurationHasChanged;
                 m_SlaveDevices.Add(slave);
                 InitSlaveDevice(slave);
             }

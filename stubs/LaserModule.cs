@@ -467,6 +467,11 @@ namespace ZENLELIO.MTB.MicControl
         protected abstract bool SetPowerCmd(double power);
         public abstract void Uninitialize();
 
+        /// <summary>The client entries for the channel's frequency and power.</summary>
+        public bool SetFrequency(double frequency, double power) { return SetFrequencyCmd(frequency, power); }
+        public bool SetFrequency(double frequency) { return SetFrequencyCmd(frequency); }
+        public bool SetPower(double power) { return SetPowerCmd(power); }
+
         protected internal bool SetOnOffCmd(MTBOnOff onOff)
         {
             m_OnOffSwitch.SetOnOff(onOff);

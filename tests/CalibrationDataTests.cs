@@ -50,7 +50,7 @@ namespace ZENLELIO.MTB.Tests
         {
             MTBRTAOTFCalibrationData data = new MTBRTAOTFCalibrationData();
 
-            Assert.True(data.InitFromFileContent("' wavelength\tfrequency\tpower\n488\t79.34\t15.45\n561\tbad\t16.1\r\n638\t54.06\t18.45\tMDS\t4\t7\tx\n"));
+            Assert.True(data.InitFromFileContent("' wavelength\tfrequency\tpower\n488\t79.34\t15.45\n561\tbad\t16.1\r\n638\t54.06\t18.45\tMDS\t4\t7\n"));
 
             Assert.Equal(new ushort[] { 488, 638 }, data.Lasers.Keys);
             Assert.Equal(79.34, data.Lasers[488].Frequency);

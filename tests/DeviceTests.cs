@@ -32,7 +32,7 @@ namespace ZENLELIO.MTB.Tests
             node.SetDescriptor(descriptor, 34, calibration);
         }
 
-        /// <summary>A node holding 488, 561 and 445 (sharing 488's curve), a bad switch bit and an empty name.</summary>
+        /// <summary>A node holding 488, 561 and 445 (sharing 488's curve), a bad switch bit, an empty name and a wavelength of 0.</summary>
         internal static Can29Node FillNode(MTBCtrlRoot root)
         {
             Can29Node node = root.CanPort.AddNode(40);
@@ -41,6 +41,7 @@ namespace ZENLELIO.MTB.Tests
             Laser(node, 19, "640 bad bit", 640, 40, 3, "Cal640.cal");
             Laser(node, 20, "", 405, 20, 4, "Cal405.cal");
             Laser(node, 21, "445 Cube", 445, 50, 7, "Cal488.cal");
+            Laser(node, 22, "No wavelength", 0, 50, 8, "Cal561.cal");
             node.SetDescriptor(32, 35, "AOTF.cal");
             node.SetDescriptor(32, 36, "Blank.cal");
             node.AddFile("AOTF.cal", Encoding.UTF8.GetBytes("488\t79.34\t15.45\n561\t65.148\t16.1\n445\t87.91\t13.35\n640\t54.0\t18.0\n"));
@@ -67,6 +68,7 @@ namespace ZENLELIO.MTB.Tests
 
                 Assert.Equal(new short[] { 405, 445, 488, 514, 561, 638 }, module.Lasers.Select(l => l.LaserBeams[0].Wavelength));
                 Assert.Equal("Laser 405 20mW", module.Lasers[0].Name);
+                Assert.Equal(20, module.Lasers[0].Power);
                 Assert.Equal("MTBLaserShutter6", ((MTBCtrlComponent)module.Lasers[0].LaserShutter).ID);
                 Assert.Equal(9, ((MTBRTCtrlRTOnOffSwitch)module.Lasers[5].OnOffSwitch).OnOffSwitchBit);
                 MTBRTCtrlAOTFLaserLineDirac line = (MTBRTCtrlAOTFLaserLineDirac)module.AOTF.LaserLines[4];
@@ -131,10 +133,12 @@ namespace ZENLELIO.MTB.Tests
             }
         }
 
-        [Fact]
-        public void HardwareConfigurationComesFromDescriptorsAndDeviceFiles()
+        [Theory]
+        [InlineData(3)]
+        [InlineData(10)]
+        public void HardwareConfigurationComesFromDescriptorsAndDeviceFiles(int badSwitchBit)
         {
-            using (MTBCtrlRoot root = Host.Start(NotSimulatedCan29(), r => FillNode(r)))
+            using (MTBCtrlRoot root = Host.Start(NotSimulatedCan29(), r => FillNode(r).SetDescriptor(19, 37, (ushort)badSwitchBit)))
             {
                 MTBRTCtrlLaserModuleDirac module = root.Module();
 
@@ -146,6 +150,7 @@ namespace ZENLELIO.MTB.Tests
                 Assert.Equal(0.8, root.Can29().GetRuntimeConfigurationData().AOTFDACCalibrationData.MaxDACValue);
                 Assert.Null(root.Can29().GetLaserConfigurationForStairIndex(2));
                 Assert.Null(root.Can29().GetLaserConfigurationForStairIndex(3));
+                Assert.Null(root.Can29().GetLaserConfigurationForStairIndex(5));
             }
         }
 
@@ -199,6 +204,7 @@ namespace ZENLELIO.MTB.Tests
                 node.Registers[258] = new byte[replyBytes];
                 node.Registers[259] = new byte[replyBytes];
                 node.Registers[1024] = new byte[replyBytes];
+                node.Registers[1025] = new byte[replyBytes];
                 ushort value;
 
                 Assert.False(root.Can29().ReadLVDSRegister((ushort)offset, out value));
@@ -252,14 +258,17 @@ namespace ZENLELIO.MTB.Tests
         }
 
         [Theory]
-        [InlineData("true", false)]
-        [InlineData("false", true)]
-        public void AComponentMissingBeforeChangesTheDeviceUnlessRemovable(string removable, bool changed)
+        [InlineData("true", null, false)]
+        [InlineData("false", null, true)]
+        [InlineData("true", "17", true)]
+        public void AComponentMissingBeforeChangesTheDeviceUnlessRemovableOrASlaveChanged(string removable, string mdsPower, bool changed)
         {
             XmlDocument before = Host.Configuration();
             before.Component("MTBFRAPLine6").Remove();
             XmlDocument now = Host.Configuration();
             now.Component("MTBFRAPLine6").SetAttribute("Removable", removable);
+            if (mdsPower != null)
+                now.Node("//Line[@MDSLineId='1']").SetAttribute("Power", mdsPower);
 
             using (MTBCtrlRoot first = Host.Start(before))
             using (MTBCtrlRoot second = Host.Start(now, previous: first))

@@ -4,6 +4,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Xml;
 using System.Xml.Linq;
 using CZCANSRVLib;
@@ -201,6 +202,13 @@ namespace ZENLELIO.MTB.Tests
             return XElement.Parse(realtimeSetting).Descendants().Select(e => (string)e.Attribute("Name")).Where(n => n != null).ToArray();
         }
 
+        /// <summary>Each command's target as "RtId.Bit=Value" (no ".Bit" for a DAC).</summary>
+        private static string[] Values(string realtimeSetting)
+        {
+            return XElement.Parse(realtimeSetting).Descendants().Where(e => e.Attribute("RtId") != null)
+                .Select(e => (string)e.Attribute("RtId") + (e.Attribute("Bit") == null ? "" : "." + (string)e.Attribute("Bit")) + "=" + (string)e.Attribute("Value")).ToArray();
+        }
+
         [Fact]
         public void RealtimeSettingsGiveAFullFirstStepAndThenTheDifferences()
         {
@@ -225,6 +233,8 @@ namespace ZENLELIO.MTB.Tests
                 Assert.Equal(new[] { "set Blanking switch", "set switch of laser MTBLaser5 (561nm)", "set DAC of laser MTBLaser5 (561nm)",
                                      "set switch of laser MTBLaser3 (488nm)", "set DAC of laser MTBLaser3 (488nm)", "set Blanking DAC", "set Blanking switch" },
                              Commands(lists[0]));
+                Assert.Equal(new[] { "AOTFSwitchPort.4=0", "AOTFSwitchPort.0=0", "AOTFChannelDac1=0.8", "AOTFSwitchPort.1=1", "AOTFChannelDac2=0.4", "AOTFBlankingDac=1", "AOTFSwitchPort.4=1" },
+                             Values(lists[0]));
                 Assert.Equal(new[] { "set switch of laser MTBLaser3 (488nm)", "set DAC of laser MTBLaser5 (561nm)", "set switch of laser MTBLaser5 (561nm)" },
                              Commands(lists[1]));
                 Assert.Equal(new[] { "set DAC of laser MTBLaser5 (561nm)" }, Commands(lists[2]));
@@ -319,20 +329,30 @@ namespace ZENLELIO.MTB.Tests
             }
         }
 
-        private static int ReadingsLeftAfterASetting(bool switching, string simulated)
+        /// <summary>
+        /// Switches the 488 nm line on; MDS line 2 is moved off its frequency, so that line gets its
+        /// channel in the same request. A wait that never ends fails the test instead of hanging it.
+        /// </summary>
+        private static int ReadingsLeftAfterASetting(bool switching, string simulated, params int[] readings)
         {
             XmlDocument configuration = Host.Configuration();
             configuration.Node("//Device[@UniqueName='DiracCan29']").SetAttribute("Simulated", simulated);
+            configuration.Node("//Line[@MDSLineId='2']").SetAttribute("Frequency", "0");
             MTBRTCtrlLaserModuleDirac.MonitorChannelSwitching.Enabled = switching;
             try
             {
                 Can29Node node = null;
                 using (MTBCtrlRoot root = Host.Start(configuration, r => node = DeviceTests.FillNode(r)))
                 {
-                    foreach (int reading in new[] { 0, 500, 503, 501, 502, 500, 503, 501, 502, 500, 503, 501, 777, 777 })
+                    foreach (int reading in readings)
                         node.DiodeReadings.Enqueue(reading);
 
-                    Assert.True(root.Module().Execute(Lines(("MTBCSULine2", MTBOn, 40.0))));
+                    Task<bool> execute = Task.Run(() => root.Module().Execute(Lines(("MTBCSULine2", MTBOn, 40.0))));
+                    bool ended = execute.Wait(5000);
+                    if (!ended)
+                        node.LastDiodeReading = 500;
+                    Assert.True(ended);
+                    Assert.True(execute.Result);
 
                     if (switching && simulated == "false")
                         Assert.Equal(1, root.Can29().Get<MTBRTCtrlCan29StandAloneMonitorDiode>("MTBLaserModuleMonitorDiode").Transimpedanz);
@@ -345,10 +365,20 @@ namespace ZENLELIO.MTB.Tests
             }
         }
 
+        private static readonly int[] SettlingReadings = { 0, 500, 503, 501, 502, 500, 503, 501, 502, 500, 503, 501, 777, 777 };
+
         [Fact]
         public void ASettingWaitsOnTheMonitorDiodeUntilItsReadingsSettle()
         {
-            Assert.Equal(2, ReadingsLeftAfterASetting(true, "false"));
+            Assert.Equal(2, ReadingsLeftAfterASetting(true, "false", SettlingReadings));
+        }
+
+        [Theory]
+        [InlineData(0)]
+        [InlineData(500, 0)]
+        public void ADiodeReadingOnlyZeroEndsTheWaitAfterTheSafetyWait(params int[] readings)
+        {
+            Assert.Equal(0, ReadingsLeftAfterASetting(true, "false", readings));
         }
 
         [Theory]
@@ -356,7 +386,7 @@ namespace ZENLELIO.MTB.Tests
         [InlineData(true, "true")]
         public void NoDiodeReadingIsTakenWithTheSwitchOffOrWhenSimulated(bool switching, string simulated)
         {
-            Assert.Equal(14, ReadingsLeftAfterASetting(switching, simulated));
+            Assert.Equal(14, ReadingsLeftAfterASetting(switching, simulated, SettlingReadings));
         }
     }
 }

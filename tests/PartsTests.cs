@@ -1,5 +1,5 @@
-// Jobs 19-24: AOTF channel allocation and programming, attenuators, shutters, the scanner mirror,
-// lasers and beams.
+// Jobs 19-25: AOTF channel allocation and programming, attenuators, shutters, the scanner mirror,
+// lasers and beams, and a channel's frequency and power from a client.
 using System;
 using System.Linq;
 using System.Xml;
@@ -124,6 +124,30 @@ namespace ZENLELIO.MTB.Tests
                 MTBRTCtrlAOTFChannel channel = root.Module().AOTF.Channels[2];
                 Assert.False(channel.SetAOTFLaserLine(root.Module().AOTF.LaserLines[0], MTBOn, 10.0));
                 Assert.NotEqual("MTBLaserBeam1", channel.AOTFLaserLine.BeamID);
+                Assert.False(root.Module().Execute(Lines(("MTBCSULine1", MTBOn, 50.0))));
+            }
+        }
+
+        [Fact]
+        public void AClientSetsAChannelsFrequencyAndPowerAndTheMdsLineOnlyWhenAvailable()
+        {
+            XmlDocument configuration = Host.Configuration();
+            ((XmlElement)configuration.Node("//Controller").ChildNodes[3]).SetAttribute("Available", "false");
+
+            using (MTBCtrlRoot root = Host.Start(configuration))
+            {
+                MTBRTCtrlAOTFChannelDirac channel = (MTBRTCtrlAOTFChannelDirac)root.Module().AOTF.Channels[1];
+                Assert.True(channel.SetFrequency(70.5, 14.0));
+                Assert.Equal(new[] { 70.5, 14.0 }, new[] { channel.MDSChannel.Frequency, channel.MDSChannel.Power });
+                Assert.True(channel.SetFrequency(72.25));
+                Assert.Equal(new[] { 72.25, 14.0 }, new[] { channel.MDSChannel.Frequency, channel.MDSChannel.Power });
+                Assert.True(channel.SetPower(11.5));
+                Assert.Equal(new[] { 72.25, 11.5 }, new[] { channel.MDSChannel.Frequency, channel.MDSChannel.Power });
+
+                MTBRTCtrlAOTFChannelDirac unavailable = (MTBRTCtrlAOTFChannelDirac)root.Module().AOTF.Channels[3];
+                Assert.True(unavailable.SetFrequency(60.0, 10.0));
+                Assert.Equal(60.0, unavailable.Frequency);
+                Assert.Equal(new[] { 54.06, 18.45 }, new[] { unavailable.MDSChannel.Frequency, unavailable.MDSChannel.Power });
             }
         }
 
@@ -294,14 +318,14 @@ namespace ZENLELIO.MTB.Tests
         public void AMirrorPositionWithoutAPortIsNone()
         {
             XmlDocument configuration = Host.Configuration();
-            XmlElement element = configuration.CreateElement("Element");
-            element.SetAttribute("Position", "3");
+            XmlElement element = configuration.Node("//Element[@Position='2']");
             element.SetAttribute("Type", "None");
-            configuration.Node("//Elements").AppendChild(element);
+            element.RemoveAttribute("ComponentID");
 
             using (MTBCtrlRoot root = Host.Start(configuration))
             {
-                Assert.True(root.Module().LaserMirror.SetPosition(4, MTBCmdSetModes.Synchronous));
+                Assert.True(root.Module().LaserMirror.SetPosition(3, MTBCmdSetModes.Synchronous));
+                Assert.Equal(3, root.Module().LaserMirror.ReadPosition());
                 Assert.Equal("MTBNone", ((MTBRTLaserModuleDiracSetting)root.Module().CurrentSetting).LaserMirror.PortID);
             }
         }
@@ -332,8 +356,7 @@ namespace ZENLELIO.MTB.Tests
             XmlDocument configuration = Host.Configuration();
             configuration.Node("//IoPortRtId").InnerText = "NoSuchPort";
 
-            using (MTBCtrlRoot first = Host.Start())
-            using (MTBCtrlRoot root = Host.Start(configuration, previous: first))
+            using (MTBCtrlRoot root = Host.Start(configuration))
             {
                 MTBRTCtrlLaserMirrorDirac mirror = root.Module().LaserMirror;
 
@@ -341,19 +364,6 @@ namespace ZENLELIO.MTB.Tests
                 Assert.Equal(0u, root.Tree().RtIoPortGetValue(0));
                 Assert.Equal("LowLevelProtocolDummySetValueCommand", (string)mirror.CreateLLPNodeForSetPositionCmd(2, "move").Attribute("Type"));
                 Assert.Equal(string.Empty, mirror.CreateCurrentSetting(true).PortID);
-            }
-        }
-
-        [Fact]
-        public void LasersAndBeamsTakeNamePowerAndWavelengthFromTheConfiguration()
-        {
-            using (MTBCtrlRoot root = Host.Start())
-            {
-                MTBRTCtrlLaser laser = root.Module().Lasers[3];
-
-                Assert.Equal("Laser 514 50mW", laser.Name);
-                Assert.Equal(50, laser.Power);
-                Assert.Equal(514, laser.LaserBeams[0].Wavelength);
             }
         }
 
