@@ -15,7 +15,7 @@ namespace ZENLELIO.MTB.Example
         public static int Main(string[] args)
         {
             string path = args.Length > 0 ? args[0] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DiracConfiguration.xml");
-            MTBCtrlRoot previous = args.Length > 1 ? Start(args[1], null) : null;
+            using (MTBCtrlRoot previous = args.Length > 1 ? Start(args[1], null) : null)
             using (MTBCtrlRoot root = Start(path, previous))
             {
                 foreach (MTBCtrlDevice device in root.Devices)
@@ -29,8 +29,6 @@ namespace ZENLELIO.MTB.Example
                     PrintLasers((MTBRTCtrlLaserModuleDirac)dirac.LaserModule);
                 }
             }
-            if (previous != null)
-                previous.Dispose();
             return 0;
         }
 
