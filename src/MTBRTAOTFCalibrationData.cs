@@ -60,8 +60,8 @@ namespace ZENLELIO.MTB.MicControl
                     MTBRTAOTFLaserCalibrationData data = new MTBRTAOTFLaserCalibrationData();
                     if (data.InitFromLineContent(lines[lineIndex]))
                     {
-                        // add this laser to the list
-                        Lasers.Add(data.Wavelength, data);
+                        // add this laser to the list; a repeated wavelength replaces the earlier line
+                        Lasers[data.Wavelength] = data;
 
                     }
                 }

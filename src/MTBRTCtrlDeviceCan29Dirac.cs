@@ -429,7 +429,7 @@ namespace ZENLELIO.MTB.MicControl
          }
 
          // Create AOTF-Calibration data
-         if (!String.IsNullOrEmpty(aotf_CalibrationData.CalibrationIdentifier) && 
+         if (!String.IsNullOrWhiteSpace(aotf_CalibrationData.CalibrationIdentifier) && 
               !String.IsNullOrEmpty(calibrationFileIdentifiers[aotf_CalibrationData.CalibrationIdentifier]))
          {
             #region Trace
@@ -449,7 +449,7 @@ namespace ZENLELIO.MTB.MicControl
             if (curConfigData != null && aotf_CalibrationData.Lasers.ContainsKey(curConfigData.LaserWavelength))
             {
                curConfigData.AOTFLaserCalibrationData = aotf_CalibrationData.Lasers[curConfigData.LaserWavelength];
-               if (!String.IsNullOrEmpty(curConfigData.CalibrationIdentifier) && 
+               if (!String.IsNullOrWhiteSpace(curConfigData.CalibrationIdentifier) && 
                     !String.IsNullOrEmpty(calibrationFileIdentifiers[curConfigData.CalibrationIdentifier]))
                {
                   curConfigData.DACCalibrationData.InitFromFileContent(
@@ -459,7 +459,7 @@ namespace ZENLELIO.MTB.MicControl
          }
 
          // Blanking-DAC-Calibration-Data
-         if (!String.IsNullOrEmpty(m_DiracConfigurationData.AOTFDACCalibrationData.CalibrationIdentifier) &&
+         if (!String.IsNullOrWhiteSpace(m_DiracConfigurationData.AOTFDACCalibrationData.CalibrationIdentifier) &&
               !String.IsNullOrEmpty(calibrationFileIdentifiers[m_DiracConfigurationData.AOTFDACCalibrationData.CalibrationIdentifier]))
          {            
             m_DiracConfigurationData.AOTFDACCalibrationData.InitFromFileContent(

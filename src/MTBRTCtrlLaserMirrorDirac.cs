@@ -223,7 +223,7 @@ namespace ZENLELIO.MTB.MicControl
       subNode.SetAttributeValue("Name", description);
       subNode.SetAttributeValue("Value", ioPortValue);
       cmdNode.Add(subNode);
-      return cmdNode;
+      return subNode;
     }
 
     /// <summary>

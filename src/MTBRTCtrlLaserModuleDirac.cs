@@ -62,6 +62,10 @@ namespace ZENLELIO.MTB.MicControl {
 
         public virtual bool SetLaserMirrorPosition(string clientID, int position, MTBCmdSetModes mode, int timeout)
         {
+            if(m_LaserMirror == null)
+            {
+                return false;
+            }
             // check accessibility and control rights
             if( (LaserMirror.Accessibility & MTBComponentAccessibilities.ControlMask) == MTBComponentAccessibilities.None ||
                 (m_Accessibility & MTBComponentAccessibilities.ControlMask) == MTBComponentAccessibilities.None )
@@ -92,10 +96,6 @@ namespace ZENLELIO.MTB.MicControl {
                 return false;
             }
             
-            if(m_LaserMirror == null)
-            {
-                return false;
-            }
             if(position > m_LaserMirror.MaxPosition || position < m_LaserMirror.MinPosition)
             {
                 return false;

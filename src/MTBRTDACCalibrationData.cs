@@ -213,9 +213,12 @@ namespace ZENLELIO.MTB.MicControl
                             if (Double.TryParse(elements[0], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out analogSignalInDacValue) &&
                                 Double.TryParse(elements[1], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out mappedValue))
                             {
-                                // Keys must be unique. A repeated first-column value makes
-                                // SortedList.Add throw ArgumentException. Pairs end up sorted by
-                                // the first column.
+                                // Keys must be unique. A repeated first-column value fails the
+                                // read. Pairs end up sorted by the first column.
+                                if (values.ContainsKey(analogSignalInDacValue))
+                                {
+                                    return false;
+                                }
                                 values.Add(analogSignalInDacValue, mappedValue);
 
                                 // Despite the names, minDacValue and maxDacValue track the second

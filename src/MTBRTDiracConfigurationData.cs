@@ -115,7 +115,7 @@ namespace ZENLELIO.MTB.MicControl
                 new MTBRTDiracLaserConfigurationData(3, 20, "488 100mW", 488, 100, 5,
                 "RtLine488.cal", 79.34f, 15.45, 2),
             new MTBRTDiracLaserConfigurationData(4, 21, "445 50mW", 445, 50, 7,
-                "RtLine405.cal", 87.91f, 13.35, 3),
+                "RtLine445.cal", 87.91f, 13.35, 3),
         };
 
     private static MTBRTDiracLaserConfigurationData[] RackConfigurationData_5 = new MTBRTDiracLaserConfigurationData[]

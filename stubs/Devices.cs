@@ -446,10 +446,12 @@ namespace ZENLELIO.MTB.MicControl
                 set { HardwareTree.RtIoPortSetValue((int)Index, value); }
             }
 
+            /// <summary>The sub-command that sets the value; its Parent is the command node.</summary>
             public XElement LLPSaveSetValueCmdToXML(string description, uint value)
             {
-                return new XElement("LowLevelProtocolRtIoSetValueCommand", new XAttribute("Name", description),
-                    new XElement("RtIoSetValueSubCmd", new XAttribute("RtId", RtId), new XAttribute("Value", value)));
+                XElement subCmd = new XElement("RtIoSetValueSubCmd", new XAttribute("Name", description), new XAttribute("RtId", RtId), new XAttribute("Value", value));
+                new XElement("LowLevelProtocolRtIoSetValueCommand", new XAttribute("Name", description), subCmd);
+                return subCmd;
             }
         }
     }

@@ -25,6 +25,7 @@ namespace ZENLELIO.MTB.Tests
             {
                 Assert.Equal(new[] { 0.0, 1.0 }, laser.DACCalibrationData.MappedDACValues);
                 Assert.Equal(new[] { 0.0, 1.0 }, laser.DACCalibrationData.DACValues);
+                Assert.Equal("RtLine" + laser.LaserName.Split(' ')[0] + ".cal", laser.CalibrationIdentifier);
             }
             Assert.Equal("FadingRtAOM9.cal", data.AOTFDACCalibrationData.CalibrationIdentifier);
             Assert.Equal(4, data.AOTFDACCalibrationData.NumberOfEntries);

@@ -154,6 +154,18 @@ namespace ZENLELIO.MTB.Tests
             }
         }
 
+        [Theory]
+        [InlineData(17, 34)]
+        [InlineData(32, 35)]
+        [InlineData(32, 36)]
+        public void AWhitespaceCalibrationIdentifierIsTakenAsMissing(int descriptor, int offset)
+        {
+            using (MTBCtrlRoot root = Host.Start(NotSimulatedCan29(), r => FillNode(r).SetDescriptor((ushort)descriptor, (ushort)offset, " ")))
+            {
+                Assert.Equal(3, root.Can29().GetRuntimeConfigurationData().NumberOfLaserConfigurations());
+            }
+        }
+
         [Fact]
         public void ConfigurationQueriesAnswerFromTheRackAndNullWhenDisconnected()
         {

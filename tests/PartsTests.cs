@@ -309,8 +309,8 @@ namespace ZENLELIO.MTB.Tests
                 Assert.Equal(0x3CF5u, mirror.GetPortValueForMirrorPosition(5));
                 Assert.Equal(0, mirror.GetMirrorPositionFromPortValue(2));
                 XElement command = mirror.CreateLLPNodeForSetPositionCmd(3, "move");
-                Assert.Equal("LaserMirrorPort", (string)command.Element("RtIoSetValueSubCmd").Attribute("RtId"));
-                Assert.Equal(0x3CF7, (int)command.Element("RtIoSetValueSubCmd").Attribute("Value"));
+                Assert.Equal("LaserMirrorPort", (string)command.Attribute("RtId"));
+                Assert.Equal(0x3CF7, (int)command.Attribute("Value"));
             }
         }
 
@@ -351,6 +351,18 @@ namespace ZENLELIO.MTB.Tests
         }
 
         [Fact]
+        public void AMirrorMoveWithoutAMirrorIsRefused()
+        {
+            XmlDocument configuration = Host.Configuration();
+            configuration.Component("MTBDiracLaserMirror").Remove();
+
+            using (MTBCtrlRoot root = Host.Start(configuration))
+            {
+                Assert.False(root.Module().SetLaserMirrorPosition(string.Empty, 1, MTBCmdSetModes.Synchronous, -1));
+            }
+        }
+
+        [Fact]
         public void AMirrorWithoutItsIoPortIsChangedAndMakesNoFirstMove()
         {
             XmlDocument configuration = Host.Configuration();
@@ -362,7 +374,7 @@ namespace ZENLELIO.MTB.Tests
 
                 Assert.True(mirror.ConfigurationHasChanged);
                 Assert.Equal(0u, root.Tree().RtIoPortGetValue(0));
-                Assert.Equal("LowLevelProtocolDummySetValueCommand", (string)mirror.CreateLLPNodeForSetPositionCmd(2, "move").Attribute("Type"));
+                Assert.Equal("LowLevelProtocolDummySetValueCommand", (string)mirror.CreateLLPNodeForSetPositionCmd(2, "move").Parent.Attribute("Type"));
                 Assert.Equal(string.Empty, mirror.CreateCurrentSetting(true).PortID);
             }
         }
