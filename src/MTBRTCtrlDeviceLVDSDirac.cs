@@ -27,12 +27,12 @@ namespace ZENLELIO.MTB.MicControl
         {
           if (!ConfigurationHasChanged)
           {
-            List<String> removalCondition = new List<string>();
+            List<String> usedConditions = new List<string>();
             // Do not connect the laser mirro port, if the laser mirror is not available
               if (((MTBRTCtrlLaserModuleDirac)((MTBRTCtrlDeviceDirac)ContainerDevice).LaserModule).LaserMirror != null)
-                removalCondition.Add("LaserMirror");
+                usedConditions.Add("LaserMirror");
 
-            UseConditions(RtObjectsNode, removalCondition);
+            UseConditions(RtObjectsNode, usedConditions);
             AddRtIoObjectsConfigXML(RtObjectsNode);
             AddRtObjectsToRtWrapperManager();
           }

@@ -122,7 +122,7 @@ namespace ZENLELIO.MTB.MicControl
     }
     public virtual uint ReadIoPortValue()
     {
-      DateTime TXb = DateTime.UtcNow;
+      DateTime readTime = DateTime.UtcNow;
       if (m_IoPort != null)
       {
         uint OldValue = m_IoPortValue;
@@ -133,13 +133,13 @@ namespace ZENLELIO.MTB.MicControl
           {
             log.Debug("ReadIoPortValue() "
               + "read value: " + m_IoPortValue.ToString() + ", "
-              + "tDiff(ms): " + TXb.Subtract(m_LastSetTime).TotalMilliseconds.ToString());
+              + "tDiff(ms): " + readTime.Subtract(m_LastSetTime).TotalMilliseconds.ToString());
           }
         }
       }
       // The cached value is only trusted once the response duration has elapsed after a real set;
       // before any set it stays dirty, so every read goes to the port.
-      if (m_LastSetTime != DateTime.MinValue && TXb.Subtract(m_LastSetTime).TotalMilliseconds >= m_ResponseDuration)
+      if (m_LastSetTime != DateTime.MinValue && readTime.Subtract(m_LastSetTime).TotalMilliseconds >= m_ResponseDuration)
         m_ValueIsDirty = false;
       return m_IoPortValue;
     }
@@ -254,9 +254,9 @@ namespace ZENLELIO.MTB.MicControl
       base.InitFromXML(node, toCompare);
 
       // get the reference values for the changer
-      MTBRTCtrlLaserMirrorDirac otherpomp = null;
+      MTBRTCtrlLaserMirrorDirac otherMirror = null;
       if (null != toCompare)
-        otherpomp = (MTBRTCtrlLaserMirrorDirac)toCompare;
+        otherMirror = (MTBRTCtrlLaserMirrorDirac)toCompare;
 
       // get the specific values for the changer
       try
@@ -270,11 +270,11 @@ namespace ZENLELIO.MTB.MicControl
                                new object[] { "LaserMirrorDirac" });
       }
       // check if something changed
-      if (null != otherpomp && !ConfigurationHasChanged)
+      if (null != otherMirror && !ConfigurationHasChanged)
       {
         // The RT id is compared against the previous configuration so that a changed port binding
         // marks the configuration as changed.
-        if (m_IoPortRtId != otherpomp.m_IoPortRtId)
+        if (m_IoPortRtId != otherMirror.m_IoPortRtId)
           ConfigurationHasChanged = true;
       }
     }

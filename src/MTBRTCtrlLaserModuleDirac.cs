@@ -1073,12 +1073,12 @@ namespace ZENLELIO.MTB.MicControl {
                 }
                 if (subSettings1.Count > 0)
                 {
-                    XElement subSettings2 = new XElement("RtSetting");
+                    XElement rtSetting = new XElement("RtSetting");
                     for (i = 0; i < subSettings1.Count; i++)
                     {
-                        subSettings2.Add(subSettings1[i]);
+                        rtSetting.Add(subSettings1[i]);
                     }
-                    mainSettings1.Add(mainSettings1.Count, subSettings2);
+                    mainSettings1.Add(mainSettings1.Count, rtSetting);
                     subSettings1 = new SortedList<int, XElement>();
                 }
                 if (positionChanged && (LaserMirror.IoPort != null))
@@ -1116,12 +1116,12 @@ namespace ZENLELIO.MTB.MicControl {
                 }
                 if (subSettings1.Count > 0)
                 {
-                    XElement subSettings2 = new XElement("RtSetting");
+                    XElement rtSetting = new XElement("RtSetting");
                     for (i = 0; i < subSettings1.Count; i++)
                     {
-                        subSettings2.Add(subSettings1[i]);
+                        rtSetting.Add(subSettings1[i]);
                     }
-                    mainSettings1.Add(mainSettings1.Count, subSettings2);
+                    mainSettings1.Add(mainSettings1.Count, rtSetting);
                     subSettings1 = new SortedList<int, XElement>();
                 }
                 foreach (KeyValuePair<int, MTBRTAOTFChannelSetting> pair in aotfSetting.ChannelSettings)
@@ -1148,12 +1148,12 @@ namespace ZENLELIO.MTB.MicControl {
                 }
                 if (subSettings1.Count > 0)
                 {
-                    XElement subSettings2 = new XElement("RtSetting");
+                    XElement rtSetting = new XElement("RtSetting");
                     for (i = 0; i < subSettings1.Count; i++)
                     {
-                        subSettings2.Add(subSettings1[i]);
+                        rtSetting.Add(subSettings1[i]);
                     }
-                    mainSettings1.Add(mainSettings1.Count, subSettings2);
+                    mainSettings1.Add(mainSettings1.Count, rtSetting);
                     subSettings1 = new SortedList<int, XElement>();
                 }
                 foreach (KeyValuePair<int, MTBRTAOTFChannelSetting> pair in aotfSetting.ChannelSettings)
@@ -1180,12 +1180,12 @@ namespace ZENLELIO.MTB.MicControl {
                 }
                 if (subSettings1.Count > 0)
                 {
-                    XElement subSettings2 = new XElement("RtSetting");
+                    XElement rtSetting = new XElement("RtSetting");
                     for (i = 0; i < subSettings1.Count; i++)
                     {
-                        subSettings2.Add(subSettings1[i]);
+                        rtSetting.Add(subSettings1[i]);
                     }
-                    mainSettings1.Add(mainSettings1.Count, subSettings2);
+                    mainSettings1.Add(mainSettings1.Count, rtSetting);
                     subSettings1 = new SortedList<int, XElement>();
                 }
                 if (positionChanged)
@@ -1205,12 +1205,12 @@ namespace ZENLELIO.MTB.MicControl {
                 }
                 if (subSettings1.Count > 0)
                 {
-                    XElement subSettings2 = new XElement("RtSetting");
+                    XElement rtSetting = new XElement("RtSetting");
                     for (i = 0; i < subSettings1.Count; i++)
                     {
-                        subSettings2.Add(subSettings1[i]);
+                        rtSetting.Add(subSettings1[i]);
                     }
-                    mainSettings1.Add(mainSettings1.Count, subSettings2);
+                    mainSettings1.Add(mainSettings1.Count, rtSetting);
                 }
                 XElement realTimeSettings1 = new XElement("RtSettings");
                 realTimeSettings1.SetAttributeValue("Name", "Switch Dirac laser");
@@ -2370,10 +2370,10 @@ namespace ZENLELIO.MTB.MicControl {
             }
             // The monitor diode's own monitoring is stopped before sequences start, so that its
             // readings do not compete with the settling poll.
-            IMTBComponent OldMonitor = ((MTBCtrlDevice)(MTBRTCtrlDeviceCan29Dirac)((MTBRTCtrlDeviceDirac)m_Device).Can29Device).GetComponentFullConfig("MTBLaserModuleMonitorDiode");
-            if(OldMonitor != null)
+            IMTBComponent monitorDiode = ((MTBCtrlDevice)(MTBRTCtrlDeviceCan29Dirac)((MTBRTCtrlDeviceDirac)m_Device).Can29Device).GetComponentFullConfig("MTBLaserModuleMonitorDiode");
+            if(monitorDiode != null)
             {
-                ((IMTBBase)OldMonitor).StopMonitoring("LaserModule");
+                ((IMTBBase)monitorDiode).StopMonitoring("LaserModule");
             }
             // The sequence is armed only if the start setting was queued, and this happens under
             // the sync lock. The merge then never sees a half-set sequence.
@@ -2397,10 +2397,10 @@ namespace ZENLELIO.MTB.MicControl {
 
         protected override bool StartRealtimeModeCmd(object startSetting)
         {
-            IMTBComponent OldMonitor = ((MTBCtrlDevice)(MTBRTCtrlDeviceCan29Dirac)((MTBRTCtrlDeviceDirac)m_Device).Can29Device).GetComponentFullConfig("MTBLaserModuleMonitorDiode");
-            if(OldMonitor != null)
+            IMTBComponent monitorDiode = ((MTBCtrlDevice)(MTBRTCtrlDeviceCan29Dirac)((MTBRTCtrlDeviceDirac)m_Device).Can29Device).GetComponentFullConfig("MTBLaserModuleMonitorDiode");
+            if(monitorDiode != null)
             {
-                ((IMTBBase)OldMonitor).StopMonitoring("LaserModule");
+                ((IMTBBase)monitorDiode).StopMonitoring("LaserModule");
             }
             return base.StartRealtimeModeCmd(startSetting);
         }
