@@ -65,9 +65,6 @@ namespace ZENLELIO.MTB.MicControl
                 return false;
             }
 
-            // Unused by the allocation branches. It is reset again before the index numbering
-            // below.
-            int allocationIndex = 1;
             if( m_MDSController == null )
             {
                 // Without an MDS controller, lines are bound only by their configured channel id.
@@ -183,7 +180,7 @@ namespace ZENLELIO.MTB.MicControl
 
             // Allocation indices run from 1 over assigned lines only, in line order. For example,
             // lines A, unassigned B, and C get 1 and 2.
-            allocationIndex = 1;
+            int allocationIndex = 1;
             for (int lineIndex = 0; lineIndex < m_AOTFLaserLines.Count; lineIndex++)
             {
                 if (m_AOTFLaserLines[lineIndex].AOTFChannel != null)

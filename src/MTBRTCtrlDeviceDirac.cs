@@ -176,11 +176,9 @@ namespace ZENLELIO.MTB.MicControl
                             // The id goes unescaped into the XPath, so an id containing a quote
                             // would break the query.
                             XmlNodeList list = nodeComponentsClone.SelectNodes("Component[@MTBId='" + cid + "']");
-                            XmlNode node_ = null;
                             if (list.Count >= 1)
                             {
-                                node_ = list.Item(0);
-                                nodeComponentsClone.RemoveChild(node_);
+                                nodeComponentsClone.RemoveChild(list.Item(0));
                                 bNodeRemoved = true;
                             }
                             else

@@ -69,7 +69,7 @@ namespace ZENLELIO.MTB.MicControl
       // always set, including bit 2. Example: position 2 gives 0x3CF4 | 2 = 0x3CF6, and position 5
       // is masked to 1, giving 0x3CF5.
       uint PortValue = 0x3CF4;
-      PortValue |= (uint)((int)MirrorPosition & 3);
+      PortValue |= (uint)(MirrorPosition & 3);
       return PortValue;
     }
 
@@ -167,9 +167,8 @@ namespace ZENLELIO.MTB.MicControl
           m_LastSetTime = DateTime.UtcNow;
           if (log.IsDebugEnabled)
           {
-            uint i = m_IoPort.Value;
             log.Debug("SetIoPortValue() "
-              + "read value: " + i.ToString());
+              + "read value: " + m_IoPort.Value.ToString());
           }
         }
         else
@@ -299,9 +298,7 @@ namespace ZENLELIO.MTB.MicControl
       // made.
       if(!ConfigurationHasChanged)
       {
-        MTBRTCtrlLVDSDevice LVDSDevice = null;
-        if (null != ((MTBRTCtrlLVDSContainerDevice)m_Device).LVDSDevice)
-          LVDSDevice = ((MTBRTCtrlLVDSContainerDevice)m_Device).LVDSDevice;
+        MTBRTCtrlLVDSDevice LVDSDevice = ((MTBRTCtrlLVDSContainerDevice)m_Device).LVDSDevice;
         if (LVDSDevice != null)
         {
           m_IoPort = (MTBRTCtrlRTWrapperManager.RtIoPort)LVDSDevice.RTWrapperManager.GetRtIoObject(m_IoPortRtId);

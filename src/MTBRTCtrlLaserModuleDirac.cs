@@ -2488,17 +2488,17 @@ namespace ZENLELIO.MTB.MicControl {
                 laserShutter.LaserModule = this;
                 MTBRTCtrlLaserDirac laser = (MTBRTCtrlLaserDirac)Lasers[i];
                 laser.InitFromLaserConfiguration(config);
-                laser.LaserShutter = (IMTBRTLaserModuleShutter)laserShutter;
+                laser.LaserShutter = laserShutter;
                 for(int j = 0; j < LaserOnOffSwitches.Count; j++)
                 {
                     // link on/off switch
                     if(config.LaserOnOffSwitchBit == ((MTBRTCtrlLaserOnOffSwitchDirac)LaserOnOffSwitches[j]).OnOffSwitchBit)
                     {
-                        ((MTBRTCtrlLaserDirac)Lasers[i]).OnOffSwitch = (MTBRTCtrlOnOffSwitch)((MTBRTCtrlLaserOnOffSwitchDirac)LaserOnOffSwitches[j]);
+                        laser.OnOffSwitch = (MTBRTCtrlLaserOnOffSwitchDirac)LaserOnOffSwitches[j];
                         break;
                     }
                 }
-                MTBRTCtrlLaserBeamDirac beam = (MTBRTCtrlLaserBeamDirac)((MTBRTCtrlLaserDirac)Lasers[i]).LaserBeams[0];
+                MTBRTCtrlLaserBeamDirac beam = (MTBRTCtrlLaserBeamDirac)laser.LaserBeams[0];
                 string beamID = ((MTBCtrlComponent)beam).ID;
                 beam.InitFromLaserConfiguration(config);
                 MTBRTCtrlAOTFLaserLineDirac line = null;
@@ -2514,13 +2514,13 @@ namespace ZENLELIO.MTB.MicControl {
                 }
                 for(int j = 0; j < NumberOfLaserPorts; j++)
                 {
-                    ((MTBRTCtrlLaserPort)LaserPorts[j]).AOTF = (MTBRTCtrlAOTF)AOTF;
+                    ((MTBRTCtrlLaserPort)LaserPorts[j]).AOTF = AOTF;
                     for(int k = 0; k < LaserPorts[j].NumberOfLaserLines; k++)
                     {
                         MTBRTCtrlLaserLine laserLine = (MTBRTCtrlLaserLine)LaserPorts[j].LaserLines[k];
                         if(laserLine.BeamID == beamID)
                         {
-                            laserLine.AOTFLaserLine = (MTBRTCtrlAOTFLaserLine)line;
+                            laserLine.AOTFLaserLine = line;
                             break;
                         }
                     }
@@ -2538,7 +2538,7 @@ namespace ZENLELIO.MTB.MicControl {
             }
             for(int i = 0; i < NumberOfLaserPorts; i++)
             {
-                ((MTBRTCtrlLaserPort)LaserPorts[i]).AOTF = (MTBRTCtrlAOTF)AOTF;
+                ((MTBRTCtrlLaserPort)LaserPorts[i]).AOTF = AOTF;
                 for(int j = 0; j < LaserPorts[i].NumberOfLaserLines; j++)
                 {
                     if(((MTBRTCtrlLaserLine)LaserPorts[i].LaserLines[j]).AOTFLaserLine == null)
