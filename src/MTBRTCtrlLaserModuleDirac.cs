@@ -949,7 +949,7 @@ namespace ZENLELIO.MTB.MicControl {
             {
                 XElement mirrorSettings = new XElement("RtSetting");
                 string positionStr = "set mirror port, position = " + newMirrorPosition.ToString() + " , portID = " + newMirrorPortId;
-                mirrorSettings.Add(LaserMirror.CreateLLPNodeForSetPositionCmd(newMirrorPosition, positionStr));
+                mirrorSettings.Add(LaserMirror.CreateLLPNodeForSetPositionCmd(newMirrorPosition, positionStr).Parent);
                 mainSettings.Add(mainSettings.Count, mirrorSettings);
                 mirrorPositionChanged = true;
             }
@@ -1085,7 +1085,7 @@ namespace ZENLELIO.MTB.MicControl {
                 {
                     XElement mirrorSettings = new XElement("RtSetting");
                     string positionStr = "set mirror port, position = " + mirrorPosition.ToString() + " , portID = " + port;
-                    mirrorSettings.Add(LaserMirror.CreateLLPNodeForSetPositionCmd(mirrorPosition, positionStr));
+                    mirrorSettings.Add(LaserMirror.CreateLLPNodeForSetPositionCmd(mirrorPosition, positionStr).Parent);
                     mainSettings1.Add(mainSettings1.Count, mirrorSettings);
                 }
 

@@ -258,6 +258,9 @@ namespace ZENLELIO.MTB.Tests
                 string[] second = Commands(lists[1]);
                 Assert.Contains("set mirror port, position = 2 , portID = MTBTIRFLaserPort", second);
                 Assert.Equal("wait for mirror", second[second.Length - 1]);
+                XElement move = XElement.Parse(lists[1]).Descendants("RtIoSetValueSubCmd").Single(e => (string)e.Attribute("RtId") == "LaserMirrorPort");
+                Assert.Equal("LowLevelProtocolRtIoSetValueCommand", move.Parent.Name.LocalName);
+                Assert.Equal("15606", (string)move.Attribute("Value"));
             }
         }
 
